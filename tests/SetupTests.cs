@@ -121,8 +121,10 @@ public class SetupTests : IDisposable
     private static void AssertPayload(string dir, [CallerFilePath] string source = "")
     {
         string stubs = Path.Combine(Path.GetDirectoryName(source), "..", "stubs", "extension");
-        string[] expected = Directory.GetFiles(stubs, "*", SearchOption.AllDirectories).Select(f => f.Substring(stubs.Length)).OrderBy(f => f).ToArray();
-        Assert.Equal(expected, Directory.GetFiles(dir, "*", SearchOption.AllDirectories).Select(f => f.Substring(dir.Length)).OrderBy(f => f));
+        Func<string, string[]> files = root => Directory.GetFiles(root, "*", SearchOption.AllDirectories)
+                                                        .Select(f => f.Substring(root.Length)).OrderBy(f => f).ToArray();
+        string[] expected = files(stubs);
+        Assert.Equal(expected, files(dir));
         foreach (string file in expected)
             Assert.Equal(File.ReadAllBytes(stubs + file), File.ReadAllBytes(dir + file));
     }
